@@ -22,13 +22,11 @@ using Xunit;
 public class ProgramTests
 {
     static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-    readonly string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     readonly XDocument config = XDocument.Load(Path.Combine(Dir, "Shipped.xml"));
 
     public ProgramTests()
     {
         Directory.SetCurrentDirectory(Dir);
-        Directory.CreateDirectory(temp);
         foreach (var folder in new[] { "watch1", "watch2", "printed" })
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
@@ -248,15 +246,15 @@ public class ProgramTests
     [Fact]
     public void HourlyTaskExportsTheTableUploadsItAndCallsTheWebSide()
     {
-        string db = Path.Combine(temp, "test.db"), csv = Path.Combine(temp, "export.csv");
-        using (var connection = new OdbcConnection("Driver=SQLite3;Database=" + db))
+        // The shipped DSN, from the odbc.ini that ODBCINI names, opens inspection.db in this folder.
+        File.Delete("inspection.db");
+        File.Delete("inspection.csv");
+        using (var connection = new OdbcConnection("DSN=InspectionDb"))
         {
             connection.Open();
             new OdbcCommand("CREATE TABLE inspection (id INTEGER, item TEXT, note TEXT)", connection).ExecuteNonQuery();
             new OdbcCommand("INSERT INTO inspection VALUES (1, 'シール大', '合格'), (2, 'シール小', '傷あり, \"再\"検査')", connection).ExecuteNonQuery();
         }
-        File.WriteAllText(Path.Combine(temp, "odbc.ini"), $"[TestDb]\nDriver=SQLite3\nDatabase={db}\n");
-        Environment.SetEnvironmentVariable("ODBCINI", Path.Combine(temp, "odbc.ini"));
         int webPort = FreePort();
 
         using (var ftp = new FtpServer())
@@ -266,15 +264,14 @@ public class ProgramTests
             web.Start();
             var request = web.GetContextAsync();
             Set("FtpServer", "Host", ftp.Host);
-            Set("Dsn", "Name", "TestDb");
-            Set("CsvPath", "Value", csv);
+            Set("Dsn", "Name", "InspectionDb");
             Set("UploadUrl", "Value", $"http://127.0.0.1:{webPort}/upload");
 
             Run(() => request.IsCompleted);
 
             Assert.Equal("/upload", request.Result.Request.Url.AbsolutePath);
-            Assert.Equal(new[] { "id,item,note", "1,シール大,合格", "2,シール小,\"傷あり, \"\"再\"\"検査\"" }, File.ReadAllLines(csv));
-            Assert.Equal(File.ReadAllBytes(csv), File.ReadAllBytes(Path.Combine(ftp.Root, "upload", "export.csv")));
+            Assert.Equal(new[] { "id,item,note", "1,シール大,合格", "2,シール小,\"傷あり, \"\"再\"\"検査\"" }, File.ReadAllLines("inspection.csv"));
+            Assert.Equal(File.ReadAllBytes("inspection.csv"), File.ReadAllBytes(Path.Combine(ftp.Root, "upload", "inspection.csv")));
         }
     }
 
@@ -283,14 +280,13 @@ public class ProgramTests
     {
         using (var ftp = new FtpServer())
         {
-            string csv = Path.Combine(temp, "export.csv");
+            File.Delete("inspection.csv");
             Set("FtpServer", "Host", ftp.Host);
-            Set("CsvPath", "Value", csv);
             config.Save(Path.Combine(Dir, "AppConfig.xml"));
 
             new HourlyTask(new AppConfig()).RunOnce();
 
-            Assert.False(File.Exists(csv));
+            Assert.False(File.Exists("inspection.csv"));
             Assert.Empty(Directory.GetFiles(Path.Combine(ftp.Root, "upload")));
         }
     }
