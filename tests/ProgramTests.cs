@@ -59,7 +59,8 @@ public class ProgramTests
 
     /// <summary>
     /// Runs action while answering every dialog as a user would: the wait-time dialog gets
-    /// waitTime and OK, a message box is closed. Returns each dialog's caption and texts.
+    /// waitTime and OK, a message box is closed. Fails when action has not returned after 18 s;
+    /// returns each dialog's caption and texts.
     /// </summary>
     static List<string> Answer(Action action, string waitTime = null)
     {
@@ -84,6 +85,7 @@ public class ProgramTests
         };
         action();
         timer.Dispose();
+        Assert.True(ticks <= 60, "the program did not end its dialogs or its run");
         return seen;
     }
 
