@@ -43,7 +43,11 @@ using System.Runtime.InteropServices;
                     MessageBoxButtons.OK, 
                     MessageBoxIcon.Error
                 );
-                Application.Exit();
+                // No message loop runs yet for Application.Exit to end, so the context ends the loop
+                // that Application.Run starts as soon as it idles.
+                EventHandler exitOnIdle = null;
+                exitOnIdle = (_, __) => { Application.Idle -= exitOnIdle; ExitThread(); };
+                Application.Idle += exitOnIdle;
                 // Without this return, the code below would dereference the null config.
                 return; // コンストラクタを抜けてアプリ終了へ
             }
@@ -68,7 +72,7 @@ using System.Runtime.InteropServices;
             });
 
             trayIcon = new NotifyIcon();
-            trayIcon.Icon = new Icon("icon/printer-40.ico");
+            trayIcon.Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon/printer-40.ico"));
             trayIcon.ContextMenu = contextMenu;
             trayIcon.Visible = true;
             trayIcon.Text = "検査管理シールプリンター常駐";
@@ -134,7 +138,10 @@ using System.Runtime.InteropServices;
                 // Sleep=15000.
                 File.WriteAllText(configPath, $"Sleep={waitTimeSeconds * 1000}");
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("待機時間を config.txt に保存できませんでした: " + ex.Message);
+            }
         }
 
         private void ProcessQueue()
@@ -168,6 +175,11 @@ using System.Runtime.InteropServices;
                     }
                 }
             }
+            catch (Exception ex)
+            {
+                // A watch folder that cannot be read is reported, and the next tick looks again.
+                MessageBox.Show("印刷エラー: " + ex.Message);
+            }
             finally
             {
                 isProcessing = false;
@@ -193,26 +205,26 @@ using System.Runtime.InteropServices;
                 }
                 catch { return; }
 
-                // 移動先フォルダの作成とファイル移動（Config利用）
-                if (!Directory.Exists(config.WriteFolder))
-                {
-                    Directory.CreateDirectory(config.WriteFolder);
-                }
-
-                string fileName = Path.GetFileName(file1);
-                string destPath = Path.Combine(config.WriteFolder, fileName);
-
-                // Same-named output is replaced, so reprinting a label overwrites the earlier
-                // copy.
-                if (File.Exists(destPath))
-                {
-                    File.Delete(destPath);
-                }
-
-                File.Move(processingPath, destPath);
-
                 try
                 {
+                    // 移動先フォルダの作成とファイル移動（Config利用）
+                    if (!Directory.Exists(config.WriteFolder))
+                    {
+                        Directory.CreateDirectory(config.WriteFolder);
+                    }
+
+                    string fileName = Path.GetFileName(file1);
+                    string destPath = Path.Combine(config.WriteFolder, fileName);
+
+                    // Same-named output is replaced, so reprinting a label overwrites the earlier
+                    // copy.
+                    if (File.Exists(destPath))
+                    {
+                        File.Delete(destPath);
+                    }
+
+                    File.Move(processingPath, destPath);
+
                     // AcrobatPath は Config から取得
                     Process.Start(new ProcessStartInfo
                     {
@@ -221,7 +233,7 @@ using System.Runtime.InteropServices;
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
                         UseShellExecute = false
-                    });
+                    })?.Dispose();
 
                     // Blocks the UI thread for the full wait. The tray menu does not respond
                     // meanwhile, for example for 15 seconds at the default.
@@ -234,6 +246,9 @@ using System.Runtime.InteropServices;
                 }
                 catch (Exception ex)
                 {
+                    // A label that did not reach WriteFolder goes back under its own name for a
+                    // later tick.
+                    if (File.Exists(processingPath)) File.Move(processingPath, file1);
                     MessageBox.Show("印刷エラー: " + ex.Message);
                 }
             }

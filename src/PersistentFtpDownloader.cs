@@ -107,16 +107,25 @@ public class PersistentFtpDownloader
         request.UsePassive = true;
         request.KeepAlive = true;
 
-        using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
-        using (Stream ftpStream = response.GetResponseStream())
-        using (FileStream fileStream = new FileStream(localPath, FileMode.Create))
+        try
         {
-            byte[] buffer = new byte[4096];
-            int bytesRead;
-            while ((bytesRead = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
+            using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
+            using (Stream ftpStream = response.GetResponseStream())
+            using (FileStream fileStream = new FileStream(localPath, FileMode.Create))
             {
-                fileStream.Write(buffer, 0, bytesRead);
+                byte[] buffer = new byte[4096];
+                int bytesRead;
+                while ((bytesRead = ftpStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    fileStream.Write(buffer, 0, bytesRead);
+                }
             }
+        }
+        catch
+        {
+            // A cut transfer leaves no part of the file, so the next pass downloads it again.
+            File.Delete(localPath);
+            throw;
         }
     }
 

@@ -89,13 +89,17 @@ public class ProgramTests
         return seen;
     }
 
-    /// <summary>Runs the program as the README starts it, until done or a minute has passed.</summary>
+    /// <summary>
+    /// Runs the program as the README starts it, until done or a minute has passed, and fails when it
+    /// has ended by itself.
+    /// </summary>
     void Run(Func<bool> done)
     {
         config.Save(Path.Combine(Dir, "AppConfig.xml"));
         using (var program = Process.Start(new ProcessStartInfo("mono", "LabelPrinter.exe") { UseShellExecute = false }))
         {
             for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(200);
+            Assert.False(program.HasExited, "the program ended by itself");
             program.Kill();
             program.WaitForExit();
         }
@@ -110,7 +114,10 @@ public class ProgramTests
         return port;
     }
 
-    /// <summary>Debian's pyftpdlib on loopback, serving download/ and upload/ under Root.</summary>
+    /// <summary>
+    /// Debian's pyftpdlib on loopback, serving download/ and upload/ under Root. It sends at most 8 KB
+    /// a second, so that a test can cut a download partway.
+    /// </summary>
     sealed class FtpServer : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -123,8 +130,11 @@ public class ProgramTests
             Directory.CreateDirectory(Path.Combine(Root, "upload"));
             int port = FreePort();
             Host = "127.0.0.1:" + port;
-            process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                $"-m pyftpdlib -i 127.0.0.1 -p {port} -u label -P label -d \"{Root}\" -w")
+            process = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-c \"import sys; " +
+                "from pyftpdlib import authorizers, handlers, servers; users = authorizers.DummyAuthorizer(); " +
+                "users.add_user('label', 'label', sys.argv[2], perm='elradfmw'); handlers.FTPHandler.authorizer = users; " +
+                "handlers.FTPHandler.dtp_handler = handlers.ThrottledDTPHandler; handlers.ThrottledDTPHandler.write_limit = 8192; " +
+                $"servers.FTPServer(('127.0.0.1', int(sys.argv[1])), handlers.FTPHandler).serve_forever()\" {port} \"{Root}\"")
                 { UseShellExecute = false, RedirectStandardError = true });
             process.BeginErrorReadLine();
             for (int i = 0; i < 50; i++)
@@ -134,12 +144,19 @@ public class ProgramTests
             }
         }
 
-        public void Dispose() => process.Kill();
+        public void Dispose()
+        {
+            if (process.HasExited) return;
+            process.Kill();
+            process.WaitForExit();
+        }
     }
 
     [Fact]
     public void StartShowsTheTrayIconWithBothPrintersInItsMenu()
     {
+        // Started from another folder, as at logon, the program still finds its icon beside the exe.
+        Directory.SetCurrentDirectory(Path.GetTempPath());
         var program = Start();
         Assert.Equal("検査管理シールプリンター常駐", Tray(program).Text);
         Assert.True(Tray(program).Visible);
@@ -209,10 +226,25 @@ public class ProgramTests
     [Fact]
     public void PrintsOneLabelATickLargeFirstAndFolderByFolder()
     {
+        // A watch folder that cannot be read, or a WriteFolder that cannot be made, is reported and
+        // the program goes on; the label stays in its watch folder under its own name.
+        Directory.Delete("watch2");
+        var started = DateTime.Now;
+        Run(() => DateTime.Now - started > TimeSpan.FromSeconds(8));
+
+        Directory.CreateDirectory("watch2");
         File.WriteAllText("config.txt", "Sleep=1000");
         File.WriteAllText("watch1/シール小A.pdf", "A");
         File.WriteAllText("watch1/シール大B.pdf", "B");
         File.WriteAllText("watch2/シール大C.pdf", "C");
+        File.WriteAllText("blocked", "");
+        Set("WriteFolder", "Value", "blocked/printed");
+        started = DateTime.Now;
+        Run(() => DateTime.Now - started > TimeSpan.FromSeconds(8));
+        Assert.Equal("B", File.ReadAllText("watch1/シール大B.pdf"));
+        Assert.Empty(Directory.GetFiles("watch1", "*.processing"));
+
+        Set("WriteFolder", "Value", "printed");
         File.WriteAllText("printed/シール大B.pdf", "old");
 
         Run(() => File.Exists("print.log") && File.ReadAllLines("print.log").Length == 3
@@ -242,6 +274,17 @@ public class ProgramTests
             Assert.Equal("local", File.ReadAllText("watch1/label2.pdf"));
             Assert.Equal(new[] { "label2.pdf", "note.txt" }, Directory.GetFiles(download).Select(Path.GetFileName).OrderBy(name => name));
             Assert.False(File.Exists("watch1/note.txt"));
+
+            // A download cut partway leaves no part of the file, so a later pass fetches it whole.
+            File.WriteAllBytes(Path.Combine(download, "label3.pdf"), new byte[100000]);
+            bool cut = false;
+            Run(() =>
+            {
+                if (!cut && File.Exists("watch1/label3.pdf")) { ftp.Dispose(); cut = true; }
+                return cut && !File.Exists("watch1/label3.pdf");
+            });
+            Assert.False(File.Exists("watch1/label3.pdf"));
+            Assert.True(File.Exists(Path.Combine(download, "label3.pdf")));
         }
     }
 
