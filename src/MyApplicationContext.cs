@@ -5,8 +5,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
 
-using System.Runtime.InteropServices;
-
     /// <summary>
     /// Tray-only application. It owns the print timer, the FTP timer and the hourly job for the
     /// process lifetime.
