@@ -189,17 +189,17 @@ using System.Drawing;
             var files = Directory.GetFiles(folder, pattern);
             if (files.Length == 0) return;
 
-            string file1 = files[0];
-            if (File.Exists(file1))
+            string filePath = files[0];
+            if (File.Exists(filePath))
             {
                 // The suffix removes the file from the "*.pdf" patterns, so it cannot be picked
                 // twice while being handled.
-                string processingPath = file1 + ".processing";
+                string processingPath = filePath + ".processing";
 
                 try
                 {
                     if (File.Exists(processingPath)) File.Delete(processingPath);
-                    File.Move(file1, processingPath);
+                    File.Move(filePath, processingPath);
                 }
                 catch { return; }
 
@@ -211,7 +211,7 @@ using System.Drawing;
                         Directory.CreateDirectory(config.WriteFolder);
                     }
 
-                    string fileName = Path.GetFileName(file1);
+                    string fileName = Path.GetFileName(filePath);
                     string destPath = Path.Combine(config.WriteFolder, fileName);
 
                     // Same-named output is replaced, so reprinting a label overwrites the earlier
@@ -246,7 +246,7 @@ using System.Drawing;
                 {
                     // A label that did not reach WriteFolder goes back under its own name for a
                     // later tick.
-                    if (File.Exists(processingPath)) File.Move(processingPath, file1);
+                    if (File.Exists(processingPath)) File.Move(processingPath, filePath);
                     MessageBox.Show("印刷エラー: " + ex.Message);
                 }
             }
