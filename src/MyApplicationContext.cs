@@ -105,8 +105,7 @@ using System.Drawing;
                 string configPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.txt");
                 if (File.Exists(configPath))
                 {
-                    string[] lines = File.ReadAllLines(configPath);
-                    foreach (var line in lines)
+                    foreach (var line in File.ReadAllLines(configPath))
                     {
                         if (line.StartsWith("Sleep=", StringComparison.OrdinalIgnoreCase))
                         {
@@ -152,11 +151,9 @@ using System.Drawing;
             try
             {
                 // AppConfig の WatchFolders を使用
-                string[] folders = config.WatchFolders;
-
                 // At most one file is printed per tick. Large labels are checked before small ones
                 // within a folder, and earlier folders take precedence.
-                foreach (var folder in folders)
+                foreach (var folder in config.WatchFolders)
                 {
                     var pdfLarge = Directory.GetFiles(folder, "シール大*.pdf");
                     if (pdfLarge.Length > 0)
